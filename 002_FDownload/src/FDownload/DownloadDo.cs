@@ -1,0 +1,161 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Net;
+using System.Windows.Forms;
+
+
+namespace FDownload
+{
+    class DownloadDo
+    {
+
+        //1執行下載
+        public int DownloadFileDo(ProgressBar prog, Label label1, string URL, string filename)
+        {
+            long num2;
+            string text1;
+
+            long num;
+            string text2;
+
+            float persent = 0;
+
+            URL = URL + "/" + filename;
+
+
+            filename = AppDomain.CurrentDomain.BaseDirectory + filename;
+
+
+            long StartPos = 0;
+
+            FileStream fs;
+            if (File.Exists(filename))
+            {
+                fs = File.OpenWrite(filename);
+                StartPos = fs.Length;
+                fs.Seek(StartPos, SeekOrigin.Current);
+             
+            }
+            else
+            {
+                fs = new FileStream(filename, FileMode.Create);
+                StartPos = 0;
+            }
+            try
+            {
+                //取下載文件的大小
+                HttpWebRequest Myrq = (HttpWebRequest)HttpWebRequest.Create(URL);
+                Myrq.Proxy = null;
+
+                HttpWebResponse myrp = (HttpWebResponse)Myrq.GetResponse();
+
+                long totalBytes = myrp.ContentLength; //實際文件大小
+
+               
+
+                if ( totalBytes >= (1024 * 1024 * 1) )
+                {
+                    num2 = totalBytes / (1024 * 1024 * 1);
+                    text1 = "MB";
+                }
+                else
+                {
+                    num2 = totalBytes / 8 / 1024;
+                    text1 = "KB";
+                }
+
+                HttpWebRequest Myrq2 = (HttpWebRequest)HttpWebRequest.Create(URL);
+                Myrq2.Proxy = null;
+
+                //5斷點●
+                if (StartPos != totalBytes)
+                {
+                    if (StartPos > 0)
+                    {
+                        Myrq2.AddRange((int)StartPos);
+                    }
+
+                    HttpWebResponse Myrp2 = (HttpWebResponse)Myrq2.GetResponse();
+
+                    long Myrpl = Myrp2.ContentLength;
+
+                    if (prog != null)
+                    {
+                        prog.Maximum = (int)totalBytes;
+                    }
+                    Stream st = Myrp2.GetResponseStream();
+                    long num4 = StartPos;
+
+                    byte[] btArry = new byte[512];
+
+                    int contentSzie = st.Read(btArry, 0, btArry.Length);//分次每次讀取512位元組
+                    while (contentSzie > 0)
+                    {
+                        num4 = (long)contentSzie + num4;
+                        System.Windows.Forms.Application.DoEvents();
+                        fs.Write(btArry, 0, contentSzie);
+                        if (prog != null)
+                        {
+                            prog.Value = (int)num4;
+                        }
+
+                        contentSzie = st.Read(btArry, 0, btArry.Length);
+                        
+
+
+                        persent = (float)num4 / (float)totalBytes * 100; //%多少
+
+
+
+                        if (num4 >= (1024 * 1024 * 1))
+                        {
+                            num = num4 / (1024 * 1024 * 1 );
+                            text2 = Convert.ToString(num) + " MB";
+                        }
+                        else
+                        {
+                            num = num4 / 8 / 1024;
+                            text2 = Convert.ToString(num) + " KB";
+                        }
+
+
+
+                        label1.Text = persent.ToString("F0") + "%"; //取整或四捨五入
+                        System.Windows.Forms.Application.DoEvents();
+                    }
+
+                    st.Close();
+                    fs.Close();
+
+                }
+                else
+                {
+                    prog.Maximum = 1000;
+                    int i;
+                    for (i = 1; i <= 1000; i++)
+                    {
+                        prog.Value = i;
+                    }
+                    fs.Close();
+                }
+
+                return 1; //success
+
+
+            }
+            catch
+            {
+                return 2; //failure
+            }
+
+
+        }
+
+
+
+    }
+
+
+
+}

@@ -1,0 +1,62 @@
+using System;
+using System.IO;
+using System.Windows.Forms;
+
+namespace FDownload
+{
+    class Drive_Info
+    {
+
+
+        public class DirArry
+        {
+            /// <summary>
+            /// 遍歷目錄下有空間的盤
+            /// </summary>
+            /// <returns></returns>
+            public String GetDirSz()
+            {
+                String strD = "";
+
+                System.IO.DriveInfo[] drs = System.IO.DriveInfo.GetDrives();
+
+                string[] DirStrArry = new string[drs.Length];
+
+                try
+                {
+                    int i = 0;
+
+                    foreach (System.IO.DriveInfo dr in drs)
+                    {
+                        if (dr.IsReady == true)
+                        {
+                            DirStrArry[i] = dr.Name + "|" + dr.AvailableFreeSpace; //"C:\|19182837555"
+                        }
+                        i = i + 1;
+                    }
+
+                    //Sort排序
+                    Array.Sort(DirStrArry);
+
+
+                    var DirZDX = DirStrArry.Length - 1;
+
+                    strD = DirStrArry[DirZDX];
+
+
+                    return strD;
+                }
+                catch
+                {
+                    strD = "0";
+                    return strD;
+                }
+
+            }
+
+
+
+        }
+
+    }
+}

@@ -1,0 +1,39 @@
+using System;
+
+namespace FDownload
+{
+    class ReadWebConf
+    {
+        public string WebReturnDo(string webvalue, string ItemName)
+        {
+  
+            string webtxt = webvalue;    //構造成對應的ini 檔格式	
+            string valstr;  //返回字符串
+
+            string[] retStrArray; //得到的按行整理好的字符串數組
+            int rdi;//循環对象
+
+            retStrArray = webtxt.Split(new char[] { '\n' }, StringSplitOptions.RemoveEmptyEntries);
+
+            for (rdi = 0; rdi <= retStrArray.Length - 1; rdi++)
+            {
+                if (retStrArray[rdi].Length > 0)
+                {
+                    if (retStrArray[rdi].ToUpper().IndexOf(ItemName, StringComparison.OrdinalIgnoreCase) >= 0) //字符型不區分大小寫
+                    {
+                        int ind = retStrArray[rdi].IndexOf("=");
+                        
+                        valstr = retStrArray[rdi].Substring(ind + 1);
+                        valstr = valstr.Trim();
+
+                        return valstr;
+                    }
+                }
+
+            }
+            return "2"; //找不到項目時返回 "2" 表示錯誤
+
+        }
+
+    }
+}
