@@ -523,7 +523,7 @@ namespace BfLauncher
 
         while ((theEntry = s.GetNextEntry()) != null)
         {
-          string newDir = path + theEntry.Name;
+          string newDir = path + @"/" + theEntry.Name;
           if (!IsUnderFolder(newDir, path))
           {
             throw new IOException("無效的檔案路徑 " + theEntry.Name);
