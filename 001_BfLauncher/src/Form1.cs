@@ -399,9 +399,9 @@ namespace BfLauncher
       RegistryKey RegistryKeyPlaceHolder = Registry.CurrentUser.OpenSubKey(SubKeyPlaceHolder, true);
       RegistryKeyPlaceHolder.SetValue("LauncherVer", client.launcherVer.ToString());
       RegistryKeyPlaceHolder.SetValue("SelfUpdate", "1");
+      RegistryKeyPlaceHolder.Close();
 
-      Process[] proc = Process.GetProcessesByName("BfLauncher");
-      proc[0].Kill();
+      Process.GetCurrentProcess().Kill();
 
       ClearPatchFiles();
       return result;
@@ -789,6 +789,7 @@ namespace BfLauncher
       // check launcher
       if (client != null && client.GetLauncherPacket && !client.IsLauncherLastest)
       {
+        client.GetLauncherPacket = false;
         StartLauncher();
         return;
       }
