@@ -7,11 +7,10 @@
 - Patch server on 127.0.0.1:18889 (the launcher's ClientSocket peer): reads a line
   "<launcherVer> <gameVer>", answers "LAUNCHER <newest>" (highest N of bflauncher<N>.zip)
   and, when the client's launcher is the newest, "PATCH <v> ..." (each download<N>.zip above gameVer).
-Usage: hosts.py [WWW_ROOT]
 """
-import http.server, os, re, socketserver, sys, threading
+import http.server, os, re, socketserver, threading
 
-ROOT = os.path.abspath(sys.argv[1] if len(sys.argv) > 1 else os.path.join(os.path.dirname(__file__), "www"))
+ROOT = os.path.join(os.path.dirname(os.path.abspath(__file__)), "www")
 PATCH = os.path.join(ROOT, "bf", "patch")
 
 
