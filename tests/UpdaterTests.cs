@@ -4,6 +4,7 @@ using System.Linq;
 using System.Net;
 using System.Windows.Forms;
 using FDownload;
+using ICSharpCode.SharpZipLib.Zip;
 using Xunit;
 
 namespace Tests
@@ -49,6 +50,17 @@ namespace Tests
             Assert.Equal("ver=3\n", File.ReadAllText(unpacked));
 
             Assert.Equal(2, new UnZip().DoUnZip("absent.zip"));
+
+            // An entry whose name leads out of the program folder is not written.
+            string outside = Path.GetFullPath(Path.Combine(Run.Bin, "../outside.txt"));
+            if (File.Exists(outside)) File.Delete(outside);
+            using (ZipOutputStream zip = new ZipOutputStream(File.Create(Path.Combine(Run.Bin, "outside.zip"))))
+            {
+                zip.PutNextEntry(new ZipEntry("../outside.txt"));
+                zip.WriteByte(1);
+            }
+            Assert.Equal(2, new UnZip().DoUnZip("outside.zip"));
+            Assert.False(File.Exists(outside));
         }
 
         [Fact]
@@ -63,6 +75,16 @@ namespace Tests
             Assert.False(File.Exists(Path.Combine(dir, "PellarelTools.zip")));
             Assert.Equal("3", File.ReadAllText(Path.Combine(dir, "FTVersion.ini")));
             Assert.Equal("args=user=alice\n", File.ReadAllText(Path.Combine(dir, "PellarelLogin.log")));
+
+            // A package of the full size whose md5 is not ft.ini's is not unpacked: the updater stops at error (1).
+            string corrupt = Run.ProgramDir("FDownload.exe", "FDownload.exe", "PellarelLogin.exe");
+            byte[] package = File.ReadAllBytes(Path.Combine(Run.Stubs, "www/PellarelTools.zip"));
+            package[package.Length - 1] ^= 1;
+            File.WriteAllBytes(Path.Combine(corrupt, "PellarelTools.zip"), package);
+            Process shown = Run.Mono(corrupt, null, "FDownload.exe user=alice");
+            if (!shown.WaitForExit(8000)) shown.Kill();
+            Assert.False(File.Exists(Path.Combine(corrupt, "FTVersion.ini")));
+            Assert.False(Directory.Exists(Path.Combine(corrupt, "PellarelTools")));
         }
     }
 }

@@ -211,7 +211,9 @@ namespace FDownload
                 try
                 {
                     UnZip unzipper = new UnZip();
-                    int unzipResult = unzipper.DoUnZip(downFile);
+                    //md5 與 ft.ini 不符時不解壓縮，當作解壓縮錯誤刪除重下
+                    string fileMd5 = BitConverter.ToString(System.Security.Cryptography.MD5.Create().ComputeHash(File.ReadAllBytes(AppDomain.CurrentDomain.BaseDirectory + downFile))).Replace("-", "");
+                    int unzipResult = fileMd5.Equals(Smd5, StringComparison.OrdinalIgnoreCase) ? unzipper.DoUnZip(downFile) : 2;
 
                     if (unzipResult == 2)
                     {

@@ -51,6 +51,7 @@ namespace FDownload
                 HttpWebResponse myrp = (HttpWebResponse)Myrq.GetResponse();
 
                 long totalBytes = myrp.ContentLength; //實際文件大小
+                myrp.Close();
 
                
 
@@ -77,6 +78,7 @@ namespace FDownload
                     }
 
                     HttpWebResponse Myrp2 = (HttpWebResponse)Myrq2.GetResponse();
+                    if (Myrp2.StatusCode != HttpStatusCode.PartialContent) { fs.SetLength(0); StartPos = 0; } //伺服器不續傳時從頭寫入
 
                     long Myrpl = Myrp2.ContentLength;
 
@@ -146,6 +148,7 @@ namespace FDownload
             }
             catch
             {
+                fs.Close();
                 return 2; //failure
             }
 

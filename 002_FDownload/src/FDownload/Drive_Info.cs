@@ -21,6 +21,7 @@ namespace FDownload
                 System.IO.DriveInfo[] drs = System.IO.DriveInfo.GetDrives();
 
                 string[] DirStrArry = new string[drs.Length];
+                long[] FreeArry = new long[drs.Length];
 
                 try
                 {
@@ -31,12 +32,13 @@ namespace FDownload
                         if (dr.IsReady == true)
                         {
                             DirStrArry[i] = dr.Name + "|" + dr.AvailableFreeSpace; //"C:\|19182837555"
+                            FreeArry[i] = dr.AvailableFreeSpace;
                         }
                         i = i + 1;
                     }
 
-                    //Sort排序
-                    Array.Sort(DirStrArry);
+                    //按可用空間Sort排序
+                    Array.Sort(FreeArry, DirStrArry);
 
 
                     var DirZDX = DirStrArry.Length - 1;

@@ -19,7 +19,7 @@ namespace FDownload
             {
                 if (retStrArray[rdi].Length > 0)
                 {
-                    if (retStrArray[rdi].ToUpper().IndexOf(ItemName, StringComparison.OrdinalIgnoreCase) >= 0) //字符型不區分大小寫
+                    if (retStrArray[rdi].Split('=')[0].Trim().Equals(ItemName, StringComparison.OrdinalIgnoreCase)) //項目名稱相同，不區分大小寫
                     {
                         int ind = retStrArray[rdi].IndexOf("=");
                         

@@ -36,7 +36,7 @@ namespace FDownload
                 {
                     //-------------------------------------------------
                     // 解壓縮開始
-                    ZipInputStream s = new ZipInputStream(File.OpenRead(strZipFile)); // 讀取壓縮檔
+                    using (ZipInputStream s = new ZipInputStream(File.OpenRead(strZipFile))) // 讀取壓縮檔
                     if (s != null)
                     {
                         ZipEntry theEntry;
@@ -45,13 +45,15 @@ namespace FDownload
                         {
                             // 壓縮目錄或文件存放路徑
                             string filePath = unrardir + "//" + theEntry.Name;
+                            if (!Path.GetFullPath(filePath).StartsWith(Path.GetFullPath(unrardir + "//"), StringComparison.OrdinalIgnoreCase))
+                                return 2;//路徑在程式目錄之外
                             string directoryName = Path.GetDirectoryName(filePath);//解出目錄名
                             if (!string.IsNullOrEmpty(directoryName))
                                 Directory.CreateDirectory(directoryName);
                             string filename = Path.GetFileName(filePath);//路徑中取得檔名 for example : c:\windows\fad\aa\config.ini  取得 config.ini
                             if (!string.IsNullOrEmpty(filename))//文件名為空的路徑是目錄
                             {
-                                FileStream fs = new FileStream(filePath, FileMode.Create);//初始化解壓縮檔
+                                using (FileStream fs = new FileStream(filePath, FileMode.Create))//初始化解壓縮檔
                                 if (fs != null)//validator							
                                 {
                                     int size;
