@@ -4,6 +4,7 @@ using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
 using BfLauncher;
+using Microsoft.Win32;
 using Xunit;
 
 namespace Tests
@@ -53,6 +54,53 @@ namespace Tests
             Assert.False(Directory.Exists(Path.Combine(dir, "Patch")));
             Run.WaitFor(() => File.Exists(Path.Combine(dir, "BrickForce.log")));
             Assert.Equal("dir=" + dir + " args=TOKEN\n", File.ReadAllText(Path.Combine(dir, "BrickForce.log")));
+        }
+
+        [Fact]
+        public void AFailedSelfUpdateShowsTheFailureAndNotReadyToPlay()
+        {
+            string dir = Run.ProgramDir("bflauncher.exe", "bflauncher.exe", "BrickForce.exe");
+            // Through the registry API: this process keeps what it read of the Mono registry.
+            RegistryKey key = Registry.CurrentUser.CreateSubKey(@"Software\EXE Games\BrickForce");
+            key.SetValue("LauncherVer", "1");
+            Directory.SetCurrentDirectory(dir);
+            bool ready = false, message = false;
+
+            Thread ui = new Thread(() =>
+            {
+                Form1 form = new Form1();
+                // A CDN that lacks the launcher package.
+                typeof(Form1).GetField("cdnSvrUrl", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(form, "cdn.game-portal.example/none");
+                System.Windows.Forms.Timer poll = new System.Windows.Forms.Timer { Interval = 200 };
+                poll.Tick += (s, e) =>
+                {
+                    // The message box is the second open form; the window closes once it is gone.
+                    if (Application.OpenForms.Count > 1)
+                    {
+                        message = true;
+                        Application.OpenForms[1].Close();
+                        return;
+                    }
+                    ready = Field<Button>(form, "action").Enabled;
+                    if (!ready && !message) return;
+                    poll.Stop();
+                    form.Close();
+                };
+                poll.Start();
+                Application.Run(form);
+            });
+            ui.SetApartmentState(ApartmentState.STA);
+            ui.Start();
+            try
+            {
+                Assert.True(ui.Join(60000));
+            }
+            finally
+            {
+                key.SetValue("LauncherVer", Newest.ToString());
+            }
+            Assert.True(message);
+            Assert.False(ready);
         }
 
         [Fact]

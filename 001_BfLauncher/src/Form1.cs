@@ -284,11 +284,13 @@ namespace BfLauncher
     {
       try
       {
-        FileStream fs = File.Open(Path.Combine(path, @"brickforce.ver.check"), FileMode.Open, FileAccess.Read);
-        BinaryReader br = new BinaryReader(fs);
-        currentVersion = br.ReadInt32();
-        fs.Close();
-        br.Close();
+        using (FileStream fs = File.Open(Path.Combine(path, @"brickforce.ver.check"), FileMode.Open, FileAccess.Read))
+        using (BinaryReader br = new BinaryReader(fs))
+        {
+          currentVersion = br.ReadInt32();
+          fs.Close();
+          br.Close();
+        }
       }
       catch (Exception)
       {
@@ -760,7 +762,7 @@ namespace BfLauncher
       patchProgressBar.Value = 0;
       workerThread = new Thread(new ThreadStart(WorkerThread));
       workerThread.Start();
-      while (!workerThread.IsAlive) ;
+      while (workerThread.ThreadState == System.Threading.ThreadState.Unstarted) ;
     }
 
     /// <summary>
@@ -776,7 +778,7 @@ namespace BfLauncher
       patchProgressBar.Value = 0;
       workerThread = new Thread(new ThreadStart(WorkerThread2));
       workerThread.Start();
-      while (!workerThread.IsAlive) ;
+      while (workerThread.ThreadState == System.Threading.ThreadState.Unstarted) ;
     }
 
     /// <summary>
@@ -826,7 +828,7 @@ namespace BfLauncher
           ClearPatchFiles();
           toDoList = null;
           workerThread = null;
-          if (!patchResult)
+          if (!patchResult || !launcherResult)
           {
             MessageBox.Show(this, "更新失敗。請重新開啟遊戲。");
           }
