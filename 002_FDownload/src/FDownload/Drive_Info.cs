@@ -31,8 +31,8 @@ namespace FDownload
                     {
                         if (dr.IsReady == true)
                         {
-                            DirStrArry[i] = dr.Name + "|" + dr.AvailableFreeSpace; //"C:\|19182837555"
                             FreeArry[i] = dr.AvailableFreeSpace;
+                            DirStrArry[i] = dr.Name + "|" + FreeArry[i]; //"C:\|19182837555"
                         }
                         i = i + 1;
                     }
