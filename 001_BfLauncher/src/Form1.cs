@@ -350,7 +350,7 @@ namespace BfLauncher
         fi.MoveTo("del_bflauncher.exe");
       }
 
-      SelfUpdate.CyratiaClearCache(Directory.GetCurrentDirectory());
+      SelfUpdate.ClearCache(Directory.GetCurrentDirectory());
       SelfUpdate.UpdateRestart(Directory.GetCurrentDirectory(), "pbflauncher");
 
       string SubKeyPlaceHolder = @"Software\EXE Games\BrickForce";
@@ -393,7 +393,7 @@ namespace BfLauncher
       }
 
       // SelfUpdate
-      SelfUpdate.CyratiaClearCache(Directory.GetCurrentDirectory());
+      SelfUpdate.ClearCache(Directory.GetCurrentDirectory());
       SelfUpdate.UpdateRestart(Directory.GetCurrentDirectory(), "pbflauncher");
 
       // Set ver to regedit when success

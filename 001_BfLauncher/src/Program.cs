@@ -34,12 +34,12 @@ namespace BfLauncher
 			// Any other process name means a temporary copy, which clears the cache and restarts
 			// instead of launching.
 			if(BrickForceExe.ToLower() != "bflauncher"){
-				SelfUpdate.InfernumClearCache(Directory.GetCurrentDirectory());
+				SelfUpdate.ClearCache(Directory.GetCurrentDirectory());
 				SelfUpdate.UpdateRestart(Directory.GetCurrentDirectory(), BrickForceExe);
 				return;
 			}
 			
-			SelfUpdate.InfernumUpdate(Directory.GetCurrentDirectory());
+			SelfUpdate.ClearCache(Directory.GetCurrentDirectory());
 			
 			bool CreateNew = true; 
 			string RegPath = @"Software\EXE Games\BrickForce";

@@ -28,7 +28,7 @@ namespace BfLauncher
     /// <summary>
     /// 清除暫存檔 (dir\Patch)。
     /// </summary>
-    public static void CyratiaClearCache(string dir)
+    public static void ClearCache(string dir)
     {
       string workingPath = Path.Combine(dir, "Patch");
       try
@@ -39,19 +39,6 @@ namespace BfLauncher
       {
         // 失敗就算了吧。
       }
-    }
-
-    public static void InfernumClearCache(string dir)
-    {
-      CyratiaClearCache(dir);
-    }
-
-    /// <summary>
-    /// 每次啟動時先清除上次留下的暫存檔。
-    /// </summary>
-    public static void InfernumUpdate(string dir)
-    {
-      CyratiaClearCache(dir);
     }
   }
 }
