@@ -30,12 +30,12 @@ namespace BfLauncher
 				return;
 			}
 			Process BLProcess = Process.GetCurrentProcess();
-			string BrickForceExe = BLProcess.ProcessName;
+			string processName = BLProcess.ProcessName;
 			// Any other process name means a temporary copy, which clears the cache and restarts
 			// instead of launching.
-			if(BrickForceExe.ToLower() != "bflauncher"){
+			if(processName.ToLower() != "bflauncher"){
 				SelfUpdate.ClearCache(Directory.GetCurrentDirectory());
-				SelfUpdate.UpdateRestart(Directory.GetCurrentDirectory(), BrickForceExe);
+				SelfUpdate.UpdateRestart(Directory.GetCurrentDirectory(), processName);
 				return;
 			}
 			
@@ -45,13 +45,13 @@ namespace BfLauncher
 			string RegPath = @"Software\EXE Games\BrickForce";
 			RegistryKey regKey = Registry.CurrentUser.OpenSubKey(RegPath, true);
 			if(regKey == null){
-				Registry.CurrentUser.CreateSubKey(@"Software\EXE Games\BrickForce");
+				Registry.CurrentUser.CreateSubKey(RegPath);
 				regKey = Registry.CurrentUser.OpenSubKey(RegPath, true);
 			}
 			
-			string SelfUpdate_k = regKey.GetValue("SelfUpdate") as string;
+			string selfUpdateValue = regKey.GetValue("SelfUpdate") as string;
 			
-			if(SelfUpdate_k != null && SelfUpdate_k.Length > 0 && Convert.ToInt32(SelfUpdate_k) == 1){
+			if(selfUpdateValue != null && selfUpdateValue.Length > 0 && Convert.ToInt32(selfUpdateValue) == 1){
 				try{
 					FileInfo file = new FileInfo("del_bflauncher.exe");
 					if(file.Exists){
@@ -72,18 +72,18 @@ namespace BfLauncher
 				regKey.SetValue("SelfUpdate", "0");
 			}
 			
-			bool Mutex_k;
+			bool mutexCreated;
 			// Owned by this process while the window runs; the flag is false when another instance
 			// already created this named mutex.
-			Mutex KMutex = new Mutex(true, "BfLauncher", out Mutex_k);
-			if(!Mutex_k){
+			Mutex mutex = new Mutex(true, "BfLauncher", out mutexCreated);
+			if(!mutexCreated){
 				MessageBox.Show("創世槍神已在進行中");
 				CreateNew = false;
 			}
 			if (CreateNew){
 				Application.SetCompatibleTextRenderingDefault(false);
 				Application.Run(new Form1());
-				KMutex.ReleaseMutex();
+				mutex.ReleaseMutex();
 			}
 		}
 	}
