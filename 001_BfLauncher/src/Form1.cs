@@ -310,14 +310,14 @@ namespace BfLauncher
       string workingPath = path + @"\Patch";
       if (!Directory.Exists(workingPath)) Directory.CreateDirectory(workingPath);
 
-      string ftpurl = @"http://" + cdnSvrUrl + @"/";
+      string cdnUrl = @"http://" + cdnSvrUrl + @"/";
       for (int i = 0; result && i < toDoList.Length; i++)
       {
         //   cdnSvrUrl + "/download" + "version.zip"            ==> ZIP 的網址
         //   workingPath + "download" + "version.zip"           ==> 本機下載的 ZIP 的路徑
 
         string fileName = "download" + toDoList[i].Ver.ToString() + ".zip";
-        if (!Download(ftpurl + fileName, Path.Combine(workingPath, fileName)))
+        if (!Download(cdnUrl + fileName, Path.Combine(workingPath, fileName)))
         {
           result = false;
           break;
@@ -341,7 +341,7 @@ namespace BfLauncher
       return result;
     }
 
-    private bool LauncherDownload1()
+    private bool RestartNewLauncher()
     {
       FileInfo fi = new FileInfo(@"bflauncher.exe");
       FileInfo fide = new FileInfo(@"del_bflauncher.exe");
@@ -353,10 +353,10 @@ namespace BfLauncher
       SelfUpdate.ClearCache(Directory.GetCurrentDirectory());
       SelfUpdate.UpdateRestart(Directory.GetCurrentDirectory(), "pbflauncher");
 
-      string SubKeyPlaceHolder = @"Software\EXE Games\BrickForce";
-      RegistryKey RegistryKeyPlaceHolder = Registry.CurrentUser.OpenSubKey(SubKeyPlaceHolder, true);
-      RegistryKeyPlaceHolder.SetValue("LauncherVer", client.launcherVer.ToString());
-      RegistryKeyPlaceHolder.SetValue("SelfUpdate", "1");
+      string subKey = @"Software\EXE Games\BrickForce";
+      RegistryKey rkey = Registry.CurrentUser.OpenSubKey(subKey, true);
+      rkey.SetValue("LauncherVer", client.launcherVer.ToString());
+      rkey.SetValue("SelfUpdate", "1");
       Process[] proc2 = Process.GetProcessesByName("BfLauncher");
       proc2[0].Kill();
       return true;
@@ -368,16 +368,16 @@ namespace BfLauncher
       string workingPath = path + @"\Patch";
       if (!Directory.Exists(workingPath)) Directory.CreateDirectory(workingPath);
 
-      string ftpurl = @"http://" + cdnSvrUrl + @"/";
+      string cdnUrl = @"http://" + cdnSvrUrl + @"/";
 
       string fileName = "bflauncher" + client.launcherVer.ToString() + ".zip";
-      if (!Download(ftpurl + fileName, Path.Combine(workingPath, fileName)))
+      if (!Download(cdnUrl + fileName, Path.Combine(workingPath, fileName)))
       {
         result = false;
         return result;
       }
 
-      if (!Unzip2(Path.Combine(workingPath, fileName)))
+      if (!UnzipLauncher(Path.Combine(workingPath, fileName)))
       {
         result = false;
         return result;
@@ -397,11 +397,11 @@ namespace BfLauncher
       SelfUpdate.UpdateRestart(Directory.GetCurrentDirectory(), "pbflauncher");
 
       // Set ver to regedit when success
-      string SubKeyPlaceHolder = @"Software\EXE Games\BrickForce";
-      RegistryKey RegistryKeyPlaceHolder = Registry.CurrentUser.OpenSubKey(SubKeyPlaceHolder, true);
-      RegistryKeyPlaceHolder.SetValue("LauncherVer", client.launcherVer.ToString());
-      RegistryKeyPlaceHolder.SetValue("SelfUpdate", "1");
-      RegistryKeyPlaceHolder.Close();
+      string subKey = @"Software\EXE Games\BrickForce";
+      RegistryKey rkey = Registry.CurrentUser.OpenSubKey(subKey, true);
+      rkey.SetValue("LauncherVer", client.launcherVer.ToString());
+      rkey.SetValue("SelfUpdate", "1");
+      rkey.Close();
 
       Process.GetCurrentProcess().Kill();
 
@@ -420,7 +420,6 @@ namespace BfLauncher
       bool result = true;
       try
       {
-        string onlyFileName = Path.GetFileName(localFile);
         lock (this) progressMsg = "下載中…";
 
         // WebClient class is much simpler, but it doesn't support time-out and exceptions are thrown too late.
@@ -449,7 +448,7 @@ namespace BfLauncher
       catch (Exception e)
       {
         result = false;
-        lock (this) progressMsg = e.Message.ToString();
+        lock (this) progressMsg = e.Message;
       }
       return result;
     }
@@ -459,7 +458,7 @@ namespace BfLauncher
     /// </summary>
     /// <param name="file">ZIP 檔的路徑。</param>
     /// <returns></returns>
-    private bool Unzip2(string file)
+    private bool UnzipLauncher(string file)
     {
       bool result = true;
       try
@@ -470,13 +469,13 @@ namespace BfLauncher
 
         while ((theEntry = s.GetNextEntry()) != null)
         {
-          string newDir = path + @"/p" + theEntry.Name;
-          if (!IsUnderFolder(newDir, path))
+          string entryPath = path + @"/p" + theEntry.Name;
+          if (!IsUnderFolder(entryPath, path))
           {
             throw new IOException("無效的檔案路徑 " + theEntry.Name);
           }
-          string directoryName = Path.GetDirectoryName(newDir);
-          string fileName = Path.GetFileName(newDir);
+          string directoryName = Path.GetDirectoryName(entryPath);
+          string fileName = Path.GetFileName(entryPath);
           lock (this) progressMsg = "複製中 " + fileName;
           // create directory
           if (!Directory.Exists(directoryName))
@@ -486,7 +485,7 @@ namespace BfLauncher
 
           if (fileName != String.Empty)
           {
-            FileStream streamWriter = File.Create(newDir);
+            FileStream streamWriter = File.Create(entryPath);
             int size = 2048;
             byte[] data = new byte[2048];
             while (true)
@@ -509,7 +508,7 @@ namespace BfLauncher
       catch (Exception e)
       {
         result = false;
-        lock (this) progressMsg = e.Message.ToString();
+        lock (this) progressMsg = e.Message;
       }
       return result;
     }
@@ -525,13 +524,13 @@ namespace BfLauncher
 
         while ((theEntry = s.GetNextEntry()) != null)
         {
-          string newDir = path + @"/" + theEntry.Name;
-          if (!IsUnderFolder(newDir, path))
+          string entryPath = path + @"/" + theEntry.Name;
+          if (!IsUnderFolder(entryPath, path))
           {
             throw new IOException("無效的檔案路徑 " + theEntry.Name);
           }
-          string directoryName = Path.GetDirectoryName(newDir);
-          string fileName = Path.GetFileName(newDir);
+          string directoryName = Path.GetDirectoryName(entryPath);
+          string fileName = Path.GetFileName(entryPath);
           lock (this) progressMsg = "複製中 " + fileName;
           // create directory
           if (!Directory.Exists(directoryName))
@@ -541,7 +540,7 @@ namespace BfLauncher
 
           if (fileName != String.Empty)
           {
-            FileStream streamWriter = File.Create(newDir);
+            FileStream streamWriter = File.Create(entryPath);
             int size = 2048;
             byte[] data = new byte[2048];
             while (true)
@@ -564,7 +563,7 @@ namespace BfLauncher
       catch (Exception e)
       {
         result = false;
-        lock (this) progressMsg = e.Message.ToString();
+        lock (this) progressMsg = e.Message;
       }
       return result;
     }
@@ -587,7 +586,7 @@ namespace BfLauncher
       lock (this) patchResult = tmp;
     }
 
-    private void WorkerThread2()
+    private void LauncherWorkerThread()
     {
       bool tmp = LauncherDownload();
       lock (this) launcherResult = tmp;
@@ -647,11 +646,11 @@ namespace BfLauncher
       path = Directory.GetCurrentDirectory();
 
       // read launcher version from regedit
-      string SubKeyPlaceHolder = @"Software\EXE Games\BrickForce";
-      RegistryKey RegistryKeyPlaceHolder = Registry.CurrentUser.OpenSubKey(SubKeyPlaceHolder, false);
-      if (RegistryKeyPlaceHolder != null)
+      string subKey = @"Software\EXE Games\BrickForce";
+      RegistryKey rkey = Registry.CurrentUser.OpenSubKey(subKey, false);
+      if (rkey != null)
       {
-        this.launcherVer = RegistryKeyPlaceHolder.GetValue("LauncherVer") as string;
+        this.launcherVer = rkey.GetValue("LauncherVer") as string;
         if (this.launcherVer == null)
           this.launcherVer = "0";
       }
@@ -776,7 +775,7 @@ namespace BfLauncher
       progressCur = 0;
       progressMax = 1;
       patchProgressBar.Value = 0;
-      workerThread = new Thread(new ThreadStart(WorkerThread2));
+      workerThread = new Thread(new ThreadStart(LauncherWorkerThread));
       workerThread.Start();
       while (workerThread.ThreadState == System.Threading.ThreadState.Unstarted) ;
     }
