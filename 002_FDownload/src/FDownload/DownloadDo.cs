@@ -11,15 +11,15 @@ namespace FDownload
     {
 
         //1執行下載
-        public int DownloadFileDo(ProgressBar prog, Label label1, string URL, string filename)
+        public int DownloadFileDo(ProgressBar prog, Label label, string URL, string filename)
         {
-            long num2;
-            string text1;
+            long totalSize;
+            string totalUnit;
 
-            long num;
-            string text2;
+            long downloadedSize;
+            string downloadedText;
 
-            float persent = 0;
+            float percent = 0;
 
             URL = URL + "/" + filename;
 
@@ -57,13 +57,13 @@ namespace FDownload
 
                 if ( totalBytes >= (1024 * 1024 * 1) )
                 {
-                    num2 = totalBytes / (1024 * 1024 * 1);
-                    text1 = "MB";
+                    totalSize = totalBytes / (1024 * 1024 * 1);
+                    totalUnit = "MB";
                 }
                 else
                 {
-                    num2 = totalBytes / 8 / 1024;
-                    text1 = "KB";
+                    totalSize = totalBytes / 8 / 1024;
+                    totalUnit = "KB";
                 }
 
                 HttpWebRequest Myrq2 = (HttpWebRequest)HttpWebRequest.Create(URL);
@@ -74,56 +74,54 @@ namespace FDownload
                 {
                     if (StartPos > 0)
                     {
-                        Myrq2.AddRange((int)StartPos);
+                        Myrq2.AddRange(StartPos);
                     }
 
                     HttpWebResponse Myrp2 = (HttpWebResponse)Myrq2.GetResponse();
                     if (Myrp2.StatusCode != HttpStatusCode.PartialContent) { fs.SetLength(0); StartPos = 0; } //伺服器不續傳時從頭寫入
-
-                    long Myrpl = Myrp2.ContentLength;
 
                     if (prog != null)
                     {
                         prog.Maximum = (int)totalBytes;
                     }
                     Stream st = Myrp2.GetResponseStream();
-                    long num4 = StartPos;
+                    long downloadedBytes = StartPos;
 
                     byte[] btArry = new byte[512];
 
-                    int contentSzie = st.Read(btArry, 0, btArry.Length);//分次每次讀取512位元組
-                    while (contentSzie > 0)
+                    int contentSize = st.Read(btArry, 0, btArry.Length);//分次每次讀取512位元組
+                    while (contentSize > 0)
                     {
-                        num4 = (long)contentSzie + num4;
+                        downloadedBytes = contentSize + downloadedBytes;
                         System.Windows.Forms.Application.DoEvents();
-                        fs.Write(btArry, 0, contentSzie);
+                        fs.Write(btArry, 0, contentSize);
                         if (prog != null)
                         {
-                            prog.Value = (int)num4;
+                            prog.Value = (int)downloadedBytes;
                         }
 
-                        contentSzie = st.Read(btArry, 0, btArry.Length);
+                        contentSize = st.Read(btArry, 0, btArry.Length);
                         
 
 
-                        persent = (float)num4 / (float)totalBytes * 100; //%多少
+                        percent = (float)downloadedBytes / totalBytes * 100; //%多少
 
 
 
-                        if (num4 >= (1024 * 1024 * 1))
+                        if (downloadedBytes >= (1024 * 1024 * 1))
                         {
-                            num = num4 / (1024 * 1024 * 1 );
-                            text2 = Convert.ToString(num) + " MB";
+                            downloadedSize = downloadedBytes / (1024 * 1024 * 1 );
+                            downloadedText = Convert.ToString(downloadedSize) + " MB";
                         }
                         else
                         {
-                            num = num4 / 8 / 1024;
-                            text2 = Convert.ToString(num) + " KB";
+                            downloadedSize = downloadedBytes / 8 / 1024;
+                            downloadedText = Convert.ToString(downloadedSize) + " KB";
                         }
 
 
 
-                        label1.Text = persent.ToString("F0") + "%"; //取整或四捨五入
+                        label.Text = percent.ToString("F0") + "%"; //取整或四捨五入
                         System.Windows.Forms.Application.DoEvents();
                     }
 
