@@ -34,7 +34,7 @@ namespace FDownload
 
         }
 
-        private void Form1_Load(object sender, EventArgs e)
+        private void DForm_Load(object sender, EventArgs e)
         {
 
 
@@ -92,13 +92,13 @@ namespace FDownload
             this.Name = "DForm";
             this.StartPosition = FormStartPosition.CenterScreen;
             this.Text = "Pellarel Auto UpDate";
-            this.Load += new System.EventHandler(this.Form1_Load);
-            this.Shown += new System.EventHandler(this.Form1_Shown);
+            this.Load += new System.EventHandler(this.DForm_Load);
+            this.Shown += new System.EventHandler(this.DForm_Shown);
             this.ResumeLayout(false);
             this.PerformLayout();
         }
 
-        private void Form1_Shown(object sender, EventArgs e)
+        private void DForm_Shown(object sender, EventArgs e)
         {
             RunDownload.RunWorkerAsync();
         }
@@ -139,18 +139,18 @@ namespace FDownload
 
             //4 讀取 檔內容值
 
-            ReadWebConf Rdok = new ReadWebConf();
+            ReadWebConf webConf = new ReadWebConf();
             key = "downloadurl";
-            UpdateServer = Rdok.WebReturnDo(webctxt, key);
+            UpdateServer = webConf.WebReturnDo(webctxt, key);
 
             key = "ver";
-            Sver = Rdok.WebReturnDo(webctxt, key);
+            Sver = webConf.WebReturnDo(webctxt, key);
 
             key = "downloadfile";
-            downFile = Rdok.WebReturnDo(webctxt, key);
+            downFile = webConf.WebReturnDo(webctxt, key);
 
             key = "md5";
-            Smd5 = Rdok.WebReturnDo(webctxt, key);
+            Smd5 = webConf.WebReturnDo(webctxt, key);
 
             //verify
 
@@ -246,15 +246,14 @@ namespace FDownload
             string verPath = AppDomain.CurrentDomain.BaseDirectory + "\\FTVersion.ini";
             FileStream fs = new FileStream(verPath, FileMode.Create);
             StreamWriter sw = new StreamWriter(fs, Encoding.ASCII);
-            string verText = Sver;
-            sw.Write(verText);
+            sw.Write(Sver);
             sw.Close();
             fs.Close();
         }
 
         public void MessBoxDo(String mess)
         {
-            DialogResult result = MessageBox.Show(mess, "FADownload", MessageBoxButtons.OK, MessageBoxIcon.Warning, MessageBoxDefaultButton.Button1);//Warning error
+            MessageBox.Show(mess, "FADownload", MessageBoxButtons.OK, MessageBoxIcon.Warning, MessageBoxDefaultButton.Button1);//Warning error
         }
 
         //拖動無邊框窗口

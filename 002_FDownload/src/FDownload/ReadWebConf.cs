@@ -7,13 +7,12 @@ namespace FDownload
         public string WebReturnDo(string webvalue, string ItemName)
         {
   
-            string webtxt = webvalue;    //構造成對應的ini 檔格式	
             string valstr;  //返回字符串
 
             string[] retStrArray; //得到的按行整理好的字符串數組
             int rdi;//循環对象
 
-            retStrArray = webtxt.Split(new char[] { '\n' }, StringSplitOptions.RemoveEmptyEntries);
+            retStrArray = webvalue.Split(new char[] { '\n' }, StringSplitOptions.RemoveEmptyEntries);
 
             for (rdi = 0; rdi <= retStrArray.Length - 1; rdi++)
             {
