@@ -29,7 +29,7 @@ namespace FDownload
 
                     foreach (System.IO.DriveInfo dr in drs)
                     {
-                        if (dr.IsReady == true)
+                        if (dr.IsReady)
                         {
                             FreeArry[i] = dr.AvailableFreeSpace;
                             DirStrArry[i] = dr.Name + "|" + FreeArry[i]; //"C:\|19182837555"
@@ -41,9 +41,9 @@ namespace FDownload
                     Array.Sort(FreeArry, DirStrArry);
 
 
-                    var DirZDX = DirStrArry.Length - 1;
+                    var lastIndex = DirStrArry.Length - 1;
 
-                    strD = DirStrArry[DirZDX];
+                    strD = DirStrArry[lastIndex];
 
 
                     return strD;

@@ -14,19 +14,19 @@ namespace FDownload
         public int DoUnZip(string strZipFile)
         {
 
-            string unrardir=AppDomain.CurrentDomain.BaseDirectory;   //解壓到程式所在目錄
+            string unzipDir=AppDomain.CurrentDomain.BaseDirectory;   //解壓到程式所在目錄
 
             //因下載ZIP的壓縮檔名已對應目錄名，所以自動做路徑
-            strZipFile = unrardir + "//" + strZipFile;
+            strZipFile = unzipDir + "//" + strZipFile;
 
 
             if (File.Exists(strZipFile))
             {
                 bool result = false;// 壓縮包存在
-                if (!Directory.Exists(unrardir))// 檢查解壓目錄是否存在
+                if (!Directory.Exists(unzipDir))// 檢查解壓目錄是否存在
                 {
                     // 不存在則創建
-                    result = Directory.CreateDirectory(unrardir) == null ? false : true;
+                    result = Directory.CreateDirectory(unzipDir) != null;
                 }
                 else
                 {
@@ -44,8 +44,8 @@ namespace FDownload
                         while ((theEntry = s.GetNextEntry()) != null)
                         {
                             // 壓縮目錄或文件存放路徑
-                            string filePath = unrardir + "//" + theEntry.Name;
-                            if (!Path.GetFullPath(filePath).StartsWith(Path.GetFullPath(unrardir + "//"), StringComparison.OrdinalIgnoreCase))
+                            string filePath = unzipDir + "//" + theEntry.Name;
+                            if (!Path.GetFullPath(filePath).StartsWith(Path.GetFullPath(unzipDir + "//"), StringComparison.OrdinalIgnoreCase))
                                 return 2;//路徑在程式目錄之外
                             string directoryName = Path.GetDirectoryName(filePath);//解出目錄名
                             if (!string.IsNullOrEmpty(directoryName))
