@@ -288,8 +288,6 @@ namespace BfLauncher
         using (BinaryReader br = new BinaryReader(fs))
         {
           currentVersion = br.ReadInt32();
-          fs.Close();
-          br.Close();
         }
       }
       catch (Exception)

@@ -65,11 +65,9 @@ namespace FDownload
 
                                     }
                                     fs.Flush();
-                                    fs.Close();
                                 }
                             }
                         }
-                        s.Close();
                         return 1;
 
                         //-------------------------------------------------
